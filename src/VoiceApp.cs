@@ -11,6 +11,7 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
+using QuietVoice;
 
 internal sealed class VoiceApp : Form {
     private delegate IntPtr HookProc(int code, IntPtr wParam, IntPtr lParam);
