@@ -1,0 +1,161 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// Runs VoiceApp on one UI thread, as Program.Main does, with its settings in a temporary home.
+/// </summary>
+internal static class Desktop
+{
+    public static readonly string Home = Path.Combine(Path.GetTempPath(), "quietvoice-tests-" + Guid.NewGuid().ToString("N"));
+    private static readonly Control marshal;
+
+    static Desktop()
+    {
+        Directory.CreateDirectory(Home);
+        Environment.SetEnvironmentVariable("HOME", Home);
+        // Mono reads the settings folder from XDG_CONFIG_HOME before HOME.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
+        Control created = null;
+        var ready = new ManualResetEventSlim();
+        var thread = new Thread(() => { created = new Control(); created.CreateControl(); ready.Set(); Application.Run(); }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        marshal = created;
+    }
+
+    public static string SettingsFile => Path.Combine(Home, ".config", "QuietVoice", "settings.bin");
+
+    public static T Run<T>(Func<T> action) => (T)marshal.Invoke(action);
+    public static void Run(Action action) => marshal.Invoke(action);
+    /// <summary>Starts an action that may open a modal window, without waiting for it.</summary>
+    public static void Post(Action action) => marshal.BeginInvoke(action);
+
+    public static void WaitFor(Func<bool> condition, string what, int milliseconds = 15000)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!Run(condition))
+        {
+            if (clock.ElapsedMilliseconds > milliseconds) throw new TimeoutException("Timed out waiting for " + what);
+            Thread.Sleep(100);
+        }
+    }
+
+    public static T FindForm<T>(Func<T, bool> match = null) where T : Form =>
+        Run(() => Application.OpenForms.OfType<T>().FirstOrDefault(form => !form.IsDisposed && form.Visible && (match == null || match(form))));
+
+    public static T WaitForForm<T>(Func<T, bool> match = null) where T : Form
+    {
+        WaitFor(() => FindForm(match) != null, typeof(T).Name);
+        return FindForm(match);
+    }
+
+    /// <summary>Waits for a message box with this caption and closes it.</summary>
+    public static void CloseMessage(string caption)
+    {
+        Form box = WaitForForm<Form>(form => form.GetType().Name == "MessageBoxForm" && form.Text == caption);
+        Run(() => box.Close());
+    }
+
+    public static bool HasMessage() => FindForm<Form>(form => form.GetType().Name == "MessageBoxForm") != null;
+
+    /// <summary>Presses keys on the X display the way a user's keyboard does.</summary>
+    public static void Keys(string arguments)
+    {
+        using (var xdotool = Process.Start(new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false }))
+            xdotool.WaitForExit();
+        Thread.Sleep(300);
+    }
+
+    public static void CloseAll() => Run(() =>
+    {
+        foreach (Form form in Application.OpenForms.Cast<Form>().ToArray()) form.Close();
+    });
+}
+
+/// <summary>One running VoiceApp, reached through its tray menu and its windows.</summary>
+internal sealed class RunningApp : IDisposable
+{
+    public readonly VoiceApp App;
+
+    private RunningApp(VoiceApp app)
+    {
+        App = app;
+    }
+
+    public static RunningApp Start(bool freshSettings = false)
+    {
+        if (freshSettings && File.Exists(Desktop.SettingsFile)) File.Delete(Desktop.SettingsFile);
+        return new RunningApp(Desktop.Run(() => { var app = new VoiceApp(); app.Show(); return app; }));
+    }
+
+    public T Field<T>(string name) => Desktop.Run(() => (T)typeof(VoiceApp).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(App));
+
+    public NotifyIcon Tray => Field<NotifyIcon>("tray");
+
+    public void Click(string menuItem) => Desktop.Post(() => Tray.ContextMenuStrip.Items.Cast<ToolStripItem>().First(item => item.Text == menuItem).PerformClick());
+
+    public QuietVoice.QuietSettingsForm OpenSettings()
+    {
+        Click("设置");
+        return Desktop.WaitForForm<QuietVoice.QuietSettingsForm>();
+    }
+
+    /// <summary>Fills the settings window and saves; shortcut and profile are list indexes.</summary>
+    public void Save(string speechKey, int shortcut = 0, string deepseekKey = "", bool polish = true, int profile = 1)
+    {
+        var settings = Desktop.FindForm<QuietVoice.QuietSettingsForm>() ?? OpenSettings();
+        Desktop.Run(() =>
+        {
+            settings.SpeechKey.Text = speechKey;
+            settings.DeepSeekKey.Text = deepseekKey;
+            settings.Polish.Checked = polish;
+            settings.Shortcut.SelectedIndex = shortcut;
+            settings.RecognitionProfile.SelectedIndex = profile;
+        });
+        Desktop.Post(() => settings.SaveButton.PerformClick());
+        Desktop.WaitFor(() => settings.IsDisposed || Desktop.HasMessage(), "settings to close");
+    }
+
+    public void Dispose()
+    {
+        Desktop.CloseAll();
+        Desktop.WaitFor(() => App.IsDisposed, "the program to close");
+    }
+}
+
+/// <summary>Another X client, to hold or watch a key as another program would.</summary>
+internal sealed class OtherProgram : IDisposable
+{
+    [DllImport("libX11.so.6")] private static extern IntPtr XOpenDisplay(IntPtr name);
+    [DllImport("libX11.so.6")] private static extern IntPtr XDefaultRootWindow(IntPtr display);
+    [DllImport("libX11.so.6")] private static extern byte XKeysymToKeycode(IntPtr display, IntPtr keysym);
+    [DllImport("libX11.so.6")] private static extern int XGrabKey(IntPtr display, int keycode, uint modifiers, IntPtr window, bool ownerEvents, int pointerMode, int keyboardMode);
+    [DllImport("libX11.so.6")] private static extern int XSync(IntPtr display, bool discard);
+    [DllImport("libX11.so.6")] private static extern int XPending(IntPtr display);
+    [DllImport("libX11.so.6")] private static extern int XCloseDisplay(IntPtr display);
+    private readonly IntPtr display = XOpenDisplay(IntPtr.Zero);
+
+    public void GrabF8()
+    {
+        XGrabKey(display, XKeysymToKeycode(display, (IntPtr)0xFFC5), 0, XDefaultRootWindow(display), false, 1, 1);
+        XSync(display, false);
+    }
+
+    public bool ReceivedKeys()
+    {
+        XSync(display, false);
+        return XPending(display) > 0;
+    }
+
+    public void Dispose() => XCloseDisplay(display);
+}
