@@ -35,7 +35,7 @@ namespace QuietVoice
     internal static class DoubaoRecognizer
     {
         private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
-        private static readonly Uri Endpoint = new Uri("wss://openspeech.bytedance.com/api/v3/sauc/bigmodel_nostream");
+        private static readonly Uri Endpoint = new Uri(Environment.GetEnvironmentVariable("QUIETVOICE_SPEECH_URL") ?? "wss://openspeech.bytedance.com/api/v3/sauc/bigmodel_nostream");
 
         /// <summary>
         /// Files up to 30 s go to the service in one session. Longer files are cut near a quiet
@@ -570,7 +570,7 @@ namespace QuietVoice
         /// </summary>
         private static string Post(string body, string key)
         {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://api.deepseek.com/chat/completions");
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Environment.GetEnvironmentVariable("QUIETVOICE_POLISH_URL") ?? "https://api.deepseek.com/chat/completions");
             request.Method = "POST";
             request.ContentType = "application/json";
             request.Timeout = 15000;

@@ -1,7 +1,10 @@
 using System;
 using System.Diagnostics;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -11,11 +14,15 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
-/// Runs VoiceApp on one UI thread, as Program.Main does, with its settings in a temporary home.
+/// Runs VoiceApp on one UI thread, as Program.Main does, with its settings in a temporary home and
+/// the stand-in services of stubs/Services on loopback.
 /// </summary>
 internal static class Desktop
 {
+    public const string SpeechKey = "speech-key", PolishKey = "polish-key";
     public static readonly string Home = Path.Combine(Path.GetTempPath(), "quietvoice-tests-" + Guid.NewGuid().ToString("N"));
+    /// <summary>What the stand-in services printed, such as each recognition request.</summary>
+    public static readonly List<string> ServiceLog = new List<string>();
     private static readonly Control marshal;
 
     static Desktop()
@@ -24,6 +31,7 @@ internal static class Desktop
         Environment.SetEnvironmentVariable("HOME", Home);
         // Mono reads the settings folder from XDG_CONFIG_HOME before HOME.
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
+        StartServices();
         Control created = null;
         var ready = new ManualResetEventSlim();
         var thread = new Thread(() => { created = new Control(); created.CreateControl(); ready.Set(); Application.Run(); }) { IsBackground = true };
@@ -31,6 +39,29 @@ internal static class Desktop
         thread.Start();
         ready.Wait();
         marshal = created;
+    }
+
+    private static void StartServices()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        // The test project builds the stand-in beside it: tests/QuietVoice.Tests/bin/<configuration>/net48.
+        var output = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+        string services = Path.Combine(output.FullName, "..", "..", "..", "..", "..", "stubs", "Services", "bin", output.Parent.Name, "net10.0", "Services.dll");
+        var process = Process.Start(new ProcessStartInfo("dotnet", $"\"{services}\" {port} --speech-key {SpeechKey} --polish-key {PolishKey}") { UseShellExecute = false, RedirectStandardOutput = true });
+        process.OutputDataReceived += (s, e) => { lock (ServiceLog) ServiceLog.Add(e.Data); };
+        process.BeginOutputReadLine();
+        AppDomain.CurrentDomain.DomainUnload += (s, e) => process.Kill();
+        Environment.SetEnvironmentVariable("QUIETVOICE_SPEECH_URL", $"ws://127.0.0.1:{port}/api/v3/sauc/bigmodel_nostream");
+        Environment.SetEnvironmentVariable("QUIETVOICE_POLISH_URL", $"http://127.0.0.1:{port}/chat/completions");
+        var clock = Stopwatch.StartNew();
+        while (true)
+        {
+            try { using (new TcpClient("127.0.0.1", port)) return; }
+            catch (SocketException) when (clock.ElapsedMilliseconds < 30000) { Thread.Sleep(200); }
+        }
     }
 
     public static string SettingsFile => Path.Combine(Home, ".config", "QuietVoice", "settings.bin");
@@ -158,4 +189,24 @@ internal sealed class OtherProgram : IDisposable
     }
 
     public void Dispose() => XCloseDisplay(display);
+}
+
+/// <summary>Writes WAV files of tone (sound) and silence in a given format.</summary>
+internal static class Wav
+{
+    public static string Create(params (double seconds, bool sound)[] parts) => Create(new NAudio.Wave.WaveFormat(16000, 16, 1), parts);
+
+    public static string Create(NAudio.Wave.WaveFormat format, params (double seconds, bool sound)[] parts)
+    {
+        string path = Path.Combine(Desktop.Home, Guid.NewGuid().ToString("N") + ".wav");
+        using (var writer = new NAudio.Wave.WaveFileWriter(path, format))
+        {
+            int index = 0;
+            foreach (var part in parts)
+                for (int end = index + (int)Math.Round(part.seconds * format.SampleRate); index < end; index++)
+                    for (int channel = 0; channel < format.Channels; channel++)
+                        writer.WriteSample(part.sound ? (float)(0.3 * Math.Sin(index * 2 * Math.PI * 440 / format.SampleRate)) : 0f);
+        }
+        return path;
+    }
 }
