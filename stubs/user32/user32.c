@@ -17,6 +17,7 @@
 #include <pthread.h>
 #include <stdint.h>
 #include <stdlib.h>
+#include <unistd.h>
 
 typedef intptr_t (*HookProc)(int code, intptr_t wParam, intptr_t lParam);
 typedef struct { uint32_t vkCode, scanCode, flags, time; uintptr_t extra; } KeyboardEvent;
@@ -36,7 +37,10 @@ static Display *display;
 static int failed;
 static int (*previousHandler)(Display *, XErrorEvent *);
 static HotKey hotKeys[16];
-static KeyCode spare;
+/* Unused keycodes that typed characters are mapped onto in turn, so a key still holds its
+ * character while the target catches up with the mapping changes that followed it. */
+static KeyCode spare[16];
+static int spareCount, nextSpare;
 
 static KeySym VkToKeySym(unsigned int vk)
 {
@@ -109,16 +113,27 @@ static Display *Open(void)
     int low, high, perCode;
     XDisplayKeycodes(display, &low, &high);
     KeySym *map = XGetKeyboardMapping(display, low, high - low + 1, &perCode);
-    for (int code = high; code >= low && !spare; code--) {
+    for (int code = high; code >= low && spareCount < 16; code--) {
         int empty = 1;
         for (int i = 0; i < perCode; i++) if (map[(code - low) * perCode + i] != NoSymbol) empty = 0;
-        if (empty) spare = code;
+        if (empty) spare[spareCount++] = code;
     }
     XFree(map);
     pthread_t thread;
     pthread_create(&thread, NULL, HotKeyLoop, NULL);
     pthread_detach(thread);
     return display;
+}
+
+/* The keycodes borrowed for typing are left empty again when the program ends, so that the next
+ * start finds them spare. */
+__attribute__((destructor)) static void Close(void)
+{
+    pthread_mutex_lock(&lock);
+    KeySym none = NoSymbol;
+    for (int i = 0; display && i < spareCount; i++) XChangeKeyboardMapping(display, spare[i], 1, &none, 1);
+    if (display) XSync(display, False);
+    pthread_mutex_unlock(&lock);
 }
 
 static unsigned int XModifiers(unsigned int modifiers)
@@ -297,13 +312,14 @@ unsigned int SendInput(unsigned int count, const void *inputs, int size)
             KeyCode code;
             if (input->keyboard.flags & 4) {
                 unsigned int character = input->keyboard.scan;
-                if (!spare) break;
+                if (!spareCount) break;
                 if (!release) {
                     KeySym sym = character < 0x100 ? character : 0x1000000 + character;
-                    XChangeKeyboardMapping(display, spare, 1, &sym, 1);
+                    nextSpare = (nextSpare + 1) % spareCount;
+                    XChangeKeyboardMapping(display, spare[nextSpare], 1, &sym, 1);
                     XSync(display, False);
                 }
-                code = spare;
+                code = spare[nextSpare];
             } else {
                 KeySym sym = VkToKeySym(input->keyboard.vk);
                 code = sym == NoSymbol ? 0 : XKeysymToKeycode(display, sym);
@@ -311,6 +327,8 @@ unsigned int SendInput(unsigned int count, const void *inputs, int size)
             }
             XTestFakeKeyEvent(display, code, !release, CurrentTime);
             XSync(display, False);
+            /* Typing speed: gives the target time to read each mapping change. */
+            if (release && (input->keyboard.flags & 4)) usleep(10000);
         }
     }
     pthread_mutex_unlock(&lock);

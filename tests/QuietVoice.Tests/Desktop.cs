@@ -210,3 +210,37 @@ internal static class Wav
         return path;
     }
 }
+
+/// <summary>
+/// A window of another program to dictate into: a zenity text entry, focused as a click would
+/// focus it; Finish presses Return, which makes zenity print what its entry holds.
+/// </summary>
+internal sealed class TargetWindow : IDisposable
+{
+    private readonly Process process;
+    public readonly long Window;
+
+    public TargetWindow(string program = "zenity")
+    {
+        string title = "target-" + Guid.NewGuid().ToString("N");
+        process = Process.Start(new ProcessStartInfo(program, "--entry --title " + title + " --text target") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+        var search = Process.Start(new ProcessStartInfo("xdotool", "search --sync --name " + title) { UseShellExecute = false, RedirectStandardOutput = true });
+        Window = long.Parse(search.StandardOutput.ReadLine());
+        search.WaitForExit();
+        Focus();
+    }
+
+    public void Focus() => Desktop.Keys("windowfocus --sync " + Window);
+
+    public string Finish()
+    {
+        Focus();
+        Desktop.Keys("key Return");
+        return process.StandardOutput.ReadToEnd().TrimEnd('\n');
+    }
+
+    public void Dispose()
+    {
+        if (!process.HasExited) process.Kill();
+    }
+}
