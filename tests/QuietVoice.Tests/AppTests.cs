@@ -41,15 +41,16 @@ public class AppTests
     [Fact]
     public void TapOfRightAltAndChosenF8ToggleRecording()
     {
+        Environment.SetEnvironmentVariable("QUIETVOICE_MICROPHONE", null);
         using (var program = RunningApp.Start(freshSettings: true))
         {
-            program.Save("speech-key");
+            program.Save(Desktop.SpeechKey);
             // Without a microphone the toggle ends in the program's own message.
             Desktop.Keys("key Alt_R");
             Desktop.CloseMessage("无法录音");
             Desktop.Keys("keydown Alt_R key a keyup Alt_R");
             Assert.False(Desktop.HasMessage());
-            program.Save("speech-key", shortcut: 2);
+            program.Save(Desktop.SpeechKey, shortcut: 2);
             Desktop.Keys("key Alt_R");
             Assert.False(Desktop.HasMessage());
             Desktop.Keys("key F8");
@@ -63,8 +64,8 @@ public class AppTests
         using (var other = new OtherProgram())
         using (var program = RunningApp.Start(freshSettings: true))
         {
-            other.GrabF8();
-            program.Save("speech-key", shortcut: 2);
+            other.Grab(OtherProgram.F8);
+            program.Save(Desktop.SpeechKey, shortcut: 2);
             Desktop.CloseMessage("Quiet Voice");
         }
     }
@@ -90,20 +91,24 @@ public class AppTests
     }
 
     [Fact]
-    public void ExitRemovesTrayAndHotkeys()
+    public void ExitStopsRecordingAndRemovesTrayAndHotkeys()
     {
+        Environment.SetEnvironmentVariable("QUIETVOICE_MICROPHONE", Wav.Create((5, true)));
         using (var program = RunningApp.Start(freshSettings: true))
         using (var other = new OtherProgram())
         {
-            program.Save("speech-key", shortcut: 2);
+            program.Save(Desktop.SpeechKey, shortcut: 2);
             var tray = program.Tray;
+            Desktop.Keys("key F8");
+            Desktop.WaitFor(() => program.Field<bool>("recording"), "recording");
             program.Click("退出");
             Desktop.WaitFor(() => program.App.IsDisposed, "exit");
             Assert.False(Desktop.Run(() => tray.Visible));
-            // F8 is free again: another program can grab it and receives the key.
-            other.GrabF8();
-            Desktop.Keys("key F8");
-            Assert.True(other.ReceivedKeys());
+            // F8 and Escape are free again: another program can grab them and receives the keys.
+            other.Grab(OtherProgram.F8);
+            other.Grab(OtherProgram.Escape);
+            Desktop.Keys("key F8 Escape");
+            Assert.Equal(4, other.ReceivedKeys());
         }
     }
 }

@@ -126,6 +126,7 @@ internal sealed class RunningApp : IDisposable
     public static RunningApp Start(bool freshSettings = false)
     {
         if (freshSettings && File.Exists(Desktop.SettingsFile)) File.Delete(Desktop.SettingsFile);
+        OtherProgram.ResetFocus();
         return new RunningApp(Desktop.Run(() => { var app = new VoiceApp(); app.Show(); return app; }));
     }
 
@@ -174,18 +175,35 @@ internal sealed class OtherProgram : IDisposable
     [DllImport("libX11.so.6")] private static extern int XSync(IntPtr display, bool discard);
     [DllImport("libX11.so.6")] private static extern int XPending(IntPtr display);
     [DllImport("libX11.so.6")] private static extern int XCloseDisplay(IntPtr display);
+    [DllImport("libX11.so.6")] private static extern int XSetInputFocus(IntPtr display, IntPtr focus, int revertTo, IntPtr time);
     private readonly IntPtr display = XOpenDisplay(IntPtr.Zero);
 
-    public void GrabF8()
+    public const int F8 = 0xFFC5, Escape = 0xFF1B;
+
+    public void Grab(int keysym)
     {
-        XGrabKey(display, XKeysymToKeycode(display, (IntPtr)0xFFC5), 0, XDefaultRootWindow(display), false, 1, 1);
+        XGrabKey(display, XKeysymToKeycode(display, (IntPtr)keysym), 0, XDefaultRootWindow(display), false, 1, 1);
         XSync(display, false);
     }
 
-    public bool ReceivedKeys()
+    /// <summary>How many key presses and releases of the grabbed keys reached this program.</summary>
+    public int ReceivedKeys()
     {
         XSync(display, false);
-        return XPending(display) > 0;
+        return XPending(display);
+    }
+
+    /// <summary>
+    /// Gives the keyboard focus back to the pointer's window, as on a fresh display; a focus left on
+    /// a closed window would keep the keys from every window, the root's grabs included.
+    /// </summary>
+    public static void ResetFocus()
+    {
+        using (var other = new OtherProgram())
+        {
+            XSetInputFocus(other.display, (IntPtr)1, 1, IntPtr.Zero);
+            XSync(other.display, false);
+        }
     }
 
     public void Dispose() => XCloseDisplay(display);
