@@ -60,12 +60,25 @@ static unsigned int KeySymToVk(KeySym sym)
     return 0xFF;
 }
 
-/* Errors on this library's connection only mark the call as failed; the rest go to the handler
- * that was there before, which is Mono's. */
+/* Between Catch and Release, errors on this library's connection only mark the call as failed; the
+ * rest go to the handler that was there before, which is Mono's. */
 static int OnError(Display *d, XErrorEvent *error)
 {
     if (d == display) { failed = 1; return 0; }
     return previousHandler ? previousHandler(d, error) : 0;
+}
+
+static void Catch(void)
+{
+    failed = 0;
+    previousHandler = XSetErrorHandler(OnError);
+}
+
+static int Release(void)
+{
+    XSync(display, False);
+    XSetErrorHandler(previousHandler);
+    return !failed;
 }
 
 static void PostHotKey(const HotKey *key)
@@ -109,7 +122,6 @@ static Display *Open(void)
     if (display) return display;
     display = XOpenDisplay(NULL);
     if (!display) return NULL;
-    previousHandler = XSetErrorHandler(OnError);
     int low, high, perCode;
     XDisplayKeycodes(display, &low, &high);
     KeySym *map = XGetKeyboardMapping(display, low, high - low + 1, &perCode);
@@ -148,10 +160,10 @@ int RegisterHotKey(Window window, int id, unsigned int modifiers, unsigned int v
     KeySym sym = VkToKeySym(vk);
     if (Open() && sym != NoSymbol) {
         KeyCode code = XKeysymToKeycode(display, sym);
-        failed = 0;
+        Catch();
         XGrabKey(display, code, XModifiers(modifiers), DefaultRootWindow(display), False, GrabModeAsync, GrabModeAsync);
-        XSync(display, False);
-        for (int i = 0; i < 16 && !failed && !ok; i++) {
+        int grabbed = Release();
+        for (int i = 0; i < 16 && grabbed && !ok; i++) {
             if (hotKeys[i].used) continue;
             hotKeys[i] = (HotKey){ 1, id, window, code, XModifiers(modifiers) };
             ok = 1;
@@ -262,11 +274,10 @@ int SetForegroundWindow(Window window)
     pthread_mutex_lock(&lock);
     int ok = 0;
     if (Open()) {
-        failed = 0;
+        Catch();
         XRaiseWindow(display, window);
         XSetInputFocus(display, window, RevertToParent, CurrentTime);
-        XSync(display, False);
-        ok = !failed;
+        ok = Release();
     }
     pthread_mutex_unlock(&lock);
     return ok;
@@ -278,7 +289,7 @@ unsigned int GetWindowThreadProcessId(Window window, unsigned int *processId)
     *processId = 0;
     if (Open()) {
         Atom pidAtom = XInternAtom(display, "_NET_WM_PID", False);
-        failed = 0;
+        Catch();
         /* Toolkits often focus a child of the window that carries the property. */
         while (window != None && !*processId && !failed) {
             Atom type;
@@ -295,6 +306,7 @@ unsigned int GetWindowThreadProcessId(Window window, unsigned int *processId)
             if (children) XFree(children);
             window = parent == root ? None : parent;
         }
+        Release();
     }
     pthread_mutex_unlock(&lock);
     return *processId ? 1 : 0;

@@ -62,11 +62,13 @@ public class AppTests
     public void HotkeyHeldByAnotherProgramIsReported()
     {
         using (var other = new OtherProgram())
-        using (var program = RunningApp.Start(freshSettings: true))
         {
             other.Grab(OtherProgram.F8);
-            program.Save(Desktop.SpeechKey, shortcut: 2);
-            Desktop.CloseMessage("Quiet Voice");
+            using (var program = RunningApp.Start(freshSettings: true))
+            {
+                program.Save(Desktop.SpeechKey, shortcut: 2);
+                Desktop.CloseMessage("Quiet Voice");
+            }
         }
     }
 
