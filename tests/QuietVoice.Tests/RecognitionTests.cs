@@ -46,17 +46,17 @@ public class RecognitionTests
     }
 
     [Fact]
-    public void LiveSessionJoinsSegmentsAndAbortGivesNothing()
+    public async Task LiveSessionJoinsSegmentsAndAbortGivesNothing()
     {
         byte[] audio = File.ReadAllBytes(Wav.Create((20.4, true), (1, false), (2, true))).Skip(44).ToArray();
         var live = new DoubaoRecognizer.LiveSession(16000, Desktop.SpeechKey);
         for (int offset = 0; offset < audio.Length; offset += 3200) live.Push(audio.Skip(offset).Take(3200).ToArray());
         live.Finish();
-        Assert.Equal("约20.4秒语音约2.0秒语音", live.Result.Result);
+        Assert.Equal("约20.4秒语音约2.0秒语音", await live.Result);
         var aborted = new DoubaoRecognizer.LiveSession(16000, Desktop.SpeechKey);
         aborted.Push(audio.Take(32000).ToArray());
         aborted.Abort();
-        Assert.Equal("", aborted.Result.Result);
+        Assert.Equal("", await aborted.Result);
     }
 }
 
