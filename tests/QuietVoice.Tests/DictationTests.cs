@@ -72,7 +72,7 @@ public class DictationTests
         using (var program = StartWithMicrophone())
         using (var target = new TargetWindow())
         {
-            string wav = Dictate(program, 100);
+            string wav = Dictate(program, 0);
             Thread.Sleep(1000);
             Assert.False(File.Exists(wav));
             Assert.Equal("", target.Finish());
