@@ -15,6 +15,7 @@
 #include <X11/extensions/record.h>
 #include <poll.h>
 #include <pthread.h>
+#include <semaphore.h>
 #include <stdint.h>
 #include <stdlib.h>
 #include <unistd.h>
@@ -189,10 +190,11 @@ int UnregisterHotKey(Window window, int id)
 }
 
 /* The hook: a control connection and a data connection, as the RECORD extension requires. */
-static struct { Display *control, *data; XRecordContext context; pthread_t thread; HookProc callback; KeySym *map; int low, perCode, alt; } hook;
+static struct { Display *control, *data; XRecordContext context; pthread_t thread; sem_t started; HookProc callback; KeySym *map; int low, perCode, alt; } hook;
 
 static void OnRecord(XPointer unused, XRecordInterceptData *data)
 {
+    if (data->category == XRecordStartOfData) sem_post(&hook.started);
     if (data->category == XRecordFromServer && data->data) {
         int type = data->data[0] & 0x7f;
         KeyCode code = data->data[1];
@@ -211,6 +213,8 @@ static void OnRecord(XPointer unused, XRecordInterceptData *data)
 static void *RecordLoop(void *unused)
 {
     XRecordEnableContext(hook.data, hook.context, OnRecord, NULL);
+    /* Releases SetWindowsHookEx also when recording could not start. */
+    sem_post(&hook.started);
     return unused;
 }
 
@@ -236,7 +240,11 @@ void *SetWindowsHookEx(int kind, HookProc callback, void *module, unsigned int t
     XSync(hook.control, False);
     hook.callback = callback;
     hook.alt = 0;
+    /* Waits until recording runs: disabling a context that is not enabled yet would leave the
+     * thread recording forever and UnhookWindowsHookEx waiting for it. */
+    sem_init(&hook.started, 0, 0);
     pthread_create(&hook.thread, NULL, RecordLoop, NULL);
+    sem_wait(&hook.started);
     return &hook;
 }
 

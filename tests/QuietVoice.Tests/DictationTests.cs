@@ -62,7 +62,10 @@ public class DictationTests
             // The text stays on the clipboard for 500 ms while the browser reads it.
             Assert.Equal(Final, Desktop.Run(() => Clipboard.GetText()));
             Assert.Equal(Final, target.Finish());
-            Desktop.WaitFor(() => Clipboard.GetText() == "earlier", "the clipboard to be restored");
+            // Read once after the restore: Mono's clipboard calls run pending timers, and polling
+            // would run the restore inside a read.
+            Thread.Sleep(1000);
+            Assert.Equal("earlier", Desktop.Run(() => Clipboard.GetText()));
         }
     }
 
