@@ -30,7 +30,7 @@ typedef struct { int used, id; Window target; KeyCode code; unsigned int modifie
 static const struct { unsigned int vk; KeySym sym; } keys[] = {
     { 0xA5, XK_Alt_R }, { 0xA3, XK_Control_R }, { 0xA4, XK_Alt_L }, { 0xA2, XK_Control_L },
     { 0x77, XK_F8 }, { 0x20, XK_space }, { 0x1B, XK_Escape }, { 0x0D, XK_Return },
-    { 0x10, XK_Shift_L }, { 0x11, XK_Control_L }, { 0x12, XK_Alt_L }, { 0xA0, XK_Shift_L },
+    { 0x10, XK_Shift_L }, { 0x11, XK_Control_L }, { 0x12, XK_Alt_L },
 };
 
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;

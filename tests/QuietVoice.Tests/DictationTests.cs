@@ -20,14 +20,15 @@ public class DictationTests
         return program;
     }
 
-    /// <summary>Records for the given time through the tray item and waits for the result.</summary>
-    private static string Dictate(RunningApp program, int milliseconds = 2000, Action whileRecording = null)
+    /// <summary>Records for the given time, toggled through the tray item unless told otherwise, and waits for the result.</summary>
+    private static string Dictate(RunningApp program, int milliseconds = 2000, Action whileRecording = null, Action toggle = null)
     {
-        program.Click("开始 / 结束录音");
+        toggle = toggle ?? (() => program.Click("开始 / 结束录音"));
+        toggle();
         Desktop.WaitFor(() => program.Field<bool>("recording"), "recording");
         Thread.Sleep(milliseconds);
         whileRecording?.Invoke();
-        program.Click("开始 / 结束录音");
+        toggle();
         Desktop.WaitFor(() => !program.Field<bool>("busy") && !program.Field<bool>("recording"), "the result");
         return program.Field<string>("wavPath");
     }
@@ -38,14 +39,10 @@ public class DictationTests
         using (var program = StartWithMicrophone())
         using (var target = new TargetWindow())
         {
-            Desktop.Keys("key Alt_R");
-            Desktop.WaitFor(() => program.Field<bool>("recording"), "recording");
-            Assert.Equal("正在聆听", Desktop.Run(() => Desktop.FindForm<QuietStatusForm>()?.Controls[0].Text));
-            Thread.Sleep(2000);
-            Desktop.Keys("key Alt_R");
-            Desktop.WaitFor(() => !program.Field<bool>("busy"), "the result");
+            string wav = Dictate(program, toggle: () => Desktop.Keys("key Alt_R"), whileRecording: () =>
+                Assert.Equal("正在聆听", Desktop.Run(() => Desktop.FindForm<QuietStatusForm>()?.Controls[0].Text)));
             Assert.Equal(Final, target.Finish());
-            Assert.False(File.Exists(program.Field<string>("wavPath")));
+            Assert.False(File.Exists(wav));
         }
     }
 
