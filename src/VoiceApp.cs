@@ -233,6 +233,10 @@ internal sealed class VoiceApp : Form {
             busy = true; SetStatus("正在整理文字");
             string file = wavPath;
             var session = liveSession;
+            // Local copies tie the task to this recording's objects: a new recording may replace
+            // the fields before the finally block runs.
+            WaveFileWriter writer = recordingWriter;
+            WasapiCapture recorder = capture;
             Task.Run(()=>{
                 try {
                     // Waits up to 5 s for RecordingStopped so the last DataAvailable has been
@@ -240,7 +244,7 @@ internal sealed class VoiceApp : Form {
                     // and the file is kept.
                     if(!stopped.Wait(5000)) throw new Exception("录音设备未及时结束");
                     session.Finish();
-                    lock(recordingWriter) recordingWriter.Dispose();
+                    lock(writer) writer.Dispose();
                     if(captureError != null) throw captureError;
                     // Recordings shorter than 500 ms are dropped without output and their file
                     // deleted.
@@ -251,9 +255,11 @@ internal sealed class VoiceApp : Form {
                     ProcessAudio(file, false, session.Result);
                 } catch(Exception e) {
                     session.Finish();
+                    // The kept file gets its final header here too.
+                    lock(writer) writer.Dispose();
                     BeginInvoke((Action)(()=>{ busy=false; status.Hide(); MessageBox.Show(e.Message + "\n录音保存在：" + file, "录音失败"); }));
                 }
-                finally { capture.Dispose(); }
+                finally { recorder.Dispose(); }
             });
         }
     }
@@ -421,8 +427,14 @@ internal sealed class VoiceApp : Form {
 
     private int PasteText(string text) {
         if(GetForegroundWindow() != targetWindow) return 0;
-        IDataObject previous;
-        try { previous = Clipboard.GetDataObject(); Clipboard.SetText(text); }
+        IDataObject previous = null;
+        try {
+            // GetDataObject is a live view of the clipboard, so its data is copied before our text
+            // replaces it; a format that can't be read is left out.
+            IDataObject current = Clipboard.GetDataObject();
+            if(current != null) { previous = new DataObject(); foreach(string format in current.GetFormats(false)) try { object value = current.GetData(format); if(value != null) previous.SetData(format, value); } catch { } }
+            Clipboard.SetText(text);
+        }
         catch { return TypeUnicodeCount(text); }
         int size = Marshal.SizeOf(typeof(INPUT));
         INPUT[] input = new INPUT[4];

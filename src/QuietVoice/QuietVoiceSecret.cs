@@ -304,10 +304,10 @@ namespace QuietVoice
 
             public Task<string> Result { get { return worker; } }
             /// <summary>
-            /// Adding after CompleteAdding would throw, so buffers are dropped once the session is
-            /// finished, aborted or ended.
+            /// Adding after CompleteAdding throws, so buffers are dropped once the session is
+            /// finished, aborted or ended, also when that happens on another thread during the call.
             /// </summary>
-            public void Push(byte[] pcm) { if (pcm.Length > 0 && !cancelled && !worker.IsCompleted && !audio.IsAddingCompleted) audio.Add(pcm); }
+            public void Push(byte[] pcm) { if (pcm.Length > 0 && !cancelled && !worker.IsCompleted && !audio.IsAddingCompleted) try { audio.Add(pcm); } catch (InvalidOperationException) { } }
             public void Finish() { if (!audio.IsAddingCompleted) audio.CompleteAdding(); }
             /// <summary>
             /// Ending the queue stops the worker's loop, and aborting the socket unblocks a pending
@@ -368,6 +368,8 @@ namespace QuietVoice
                     try { parts.Add(finalTask.GetAwaiter().GetResult()); }
                     catch
                     {
+                        // After Abort the segment is not sent again; the outer catch returns "".
+                        if (cancelled) throw;
                         socket.Dispose(); socket = null;
                         byte[] failedSegment = segment.ToArray();
                         // A failed segment of 2 s or less that is quiet counts as empty. Otherwise
@@ -402,6 +404,7 @@ namespace QuietVoice
                 try { parts.Add(finalTask.GetAwaiter().GetResult()); }
                 catch
                 {
+                    if (cancelled) throw;
                     socket.Dispose(); socket = null;
                     byte[] failedSegment = segment.ToArray();
                     parts.Add(failedSegment.Length <= sampleRate * 2 * 2 && IsQuiet(failedSegment) ? "" : RetrySegment(failedSegment, sampleRate, apiKey, profile));
@@ -555,10 +558,10 @@ namespace QuietVoice
             if (rawTokens.Count != editedTokens.Count) return false;
             for (int index = 0; index < rawTokens.Count; index++)
                 if (!String.Equals(rawTokens[index].Value, editedTokens[index].Value, StringComparison.OrdinalIgnoreCase)) return false;
-            // "不对" is removed from the original before counting, so dropping a spoken
-            // self-correction does not count as losing a negation.
+            // "不对" is removed from both texts before counting, so dropping a spoken
+            // self-correction does not count as losing a negation, and keeping it is no extra one.
             MatchCollection rawNegations = Regex.Matches(raw.Replace("不对", ""), @"不是|不要|不能|不会|没有|未|无|别|不|没");
-            MatchCollection editedNegations = Regex.Matches(edited, @"不是|不要|不能|不会|没有|未|无|别|不|没");
+            MatchCollection editedNegations = Regex.Matches(edited.Replace("不对", ""), @"不是|不要|不能|不会|没有|未|无|别|不|没");
             if (rawNegations.Count != editedNegations.Count) return false;
             for (int index = 0; index < rawNegations.Count; index++)
                 if (rawNegations[index].Value != editedNegations[index].Value) return false;
