@@ -298,9 +298,9 @@ internal sealed class VoiceApp : Form {
                 for(int channel = 0; channel < channels; channel++) {
                     int p = offset + channel * bytesPerSample;
                     double value;
-                    // 65534 is the extensible format tag; at 32 bits it is read as float. Other
-                    // 32-bit formats fall through to the error below.
-                    if(capturedFormat.BitsPerSample == 32 && (capturedFormat.Encoding == WaveFormatEncoding.IeeeFloat || (int)capturedFormat.Encoding == 65534))
+                    // The extensible format tag at 32 bits is read as float. Other 32-bit formats
+                    // fall through to the error below.
+                    if(capturedFormat.BitsPerSample == 32 && (capturedFormat.Encoding == WaveFormatEncoding.IeeeFloat || capturedFormat.Encoding == WaveFormatEncoding.Extensible))
                         value = BitConverter.ToSingle(input, p);
                     else if(capturedFormat.BitsPerSample == 16) value = BitConverter.ToInt16(input, p) / 32768.0;
                     else if(capturedFormat.BitsPerSample == 24) {
@@ -552,9 +552,8 @@ internal sealed class VoiceApp : Form {
 
     private void SaveSettings() {
         Directory.CreateDirectory(dataDir);
-        // The local name hides the serializer field, hence this.json.
-        string json = this.json.Serialize(new { volcKey=volcKey, deepseekKey=deepseekKey, polish=polish, shortcut=shortcut, recognitionProfile=recognitionProfile });
-        byte[] protectedBytes = ProtectedData.Protect(Encoding.UTF8.GetBytes(json), null, DataProtectionScope.CurrentUser);
+        string settingsJson = json.Serialize(new { volcKey=volcKey, deepseekKey=deepseekKey, polish=polish, shortcut=shortcut, recognitionProfile=recognitionProfile });
+        byte[] protectedBytes = ProtectedData.Protect(Encoding.UTF8.GetBytes(settingsJson), null, DataProtectionScope.CurrentUser);
         File.WriteAllBytes(Path.Combine(dataDir, "settings.bin"), protectedBytes);
     }
     private void Cleanup() { try { if(wavPath != null && File.Exists(wavPath)) File.Delete(wavPath); } catch { } }

@@ -84,8 +84,7 @@ namespace QuietVoice
                     {
                         // Holds only the pieces that completed; the failing piece contributes
                         // nothing.
-                        string savedText = String.Concat(parts);
-                        throw new PartialRecognitionException("第 " + (parts.Count + 1) + " 段识别失败：" + error.Message, savedText, error);
+                        throw new PartialRecognitionException("第 " + (parts.Count + 1) + " 段识别失败：" + error.Message, String.Concat(parts), error);
                     }
                     finally { try { File.Delete(chunk); } catch { } }
                     // The next piece starts exactly where this one ended, so no audio is skipped
@@ -348,7 +347,7 @@ namespace QuietVoice
                     // alongside it, collecting responses while audio is still being sent.
                     if (socket == null)
                     {
-                        var connectedSocket = Connect(sampleRate, apiKey, profile); socket = connectedSocket; activeSocket = connectedSocket; var startedSocket = connectedSocket; liveProgress = new { latestPart = (string)null };
+                        var startedSocket = Connect(sampleRate, apiKey, profile); socket = startedSocket; activeSocket = startedSocket; liveProgress = new { latestPart = (string)null };
                         finalTask = Task.Run(() => ReadFinal(startedSocket, text => liveProgress = new { latestPart = text }));
                         // Observing the exception keeps a faulted reader from surfacing as an
                         // unobserved task exception when its result is never awaited.
@@ -387,7 +386,7 @@ namespace QuietVoice
             {
                 if (socket == null)
                 {
-                    var connectedSocket = Connect(sampleRate, apiKey, profile); socket = connectedSocket; activeSocket = connectedSocket; var startedSocket = connectedSocket; liveProgress = new { latestPart = (string)null };
+                    var startedSocket = Connect(sampleRate, apiKey, profile); socket = startedSocket; activeSocket = startedSocket; liveProgress = new { latestPart = (string)null };
                     finalTask = Task.Run(() => ReadFinal(startedSocket, text => liveProgress = new { latestPart = text }));
                     finalTask.ContinueWith(t => { var ignored = t.Exception; }, TaskContinuationOptions.OnlyOnFaulted);
                 }
@@ -417,9 +416,8 @@ namespace QuietVoice
         {
             if (cancelled) return "";
             // Adds the current segment's latest partial text to the completed segments.
-            string savedText = String.Concat(parts) + (liveProgress.latestPart ?? "");
             throw new PartialRecognitionException("边录边识别中断：" + error.Message,
-                savedText, error);
+                String.Concat(parts) + (liveProgress.latestPart ?? ""), error);
         }
         finally { activeSocket = null; if (socket != null) socket.Dispose(); segment.Dispose(); }
 
