@@ -324,7 +324,7 @@ namespace QuietVoice
         // One full chunk is held back in pending, so the segment's last chunk can be sent with the
         // final kind once the cut is decided.
         byte[] current = new byte[target]; int used = 0; byte[] pending = null; int pendingBytes = 0, quietChunks = 0;
-        const int QuietChunks = 3;
+        const int RequiredQuietChunks = 3;
         MemoryStream segment = new MemoryStream(); ClientWebSocket socket = null; Task<string> finalTask = null;
         var parts = new List<string>();
         // The whole object is replaced rather than edited, so the catch block always reads one
@@ -360,7 +360,7 @@ namespace QuietVoice
                     quietChunks = IsQuiet(finished) ? quietChunks + 1 : 0;
                     // A cut comes at 30 s, or after 20 s once three consecutive chunks (about 0.6
                     // s) are quiet.
-                    if (pendingBytes < maximum && (pendingBytes < minimum || quietChunks < QuietChunks)) continue;
+                    if (pendingBytes < maximum && (pendingBytes < minimum || quietChunks < RequiredQuietChunks)) continue;
                     segment.Write(pending, 0, pending.Length); Send(socket, Packet(0x22, 0x01, pending)); pending = null;
                     // Blocks until this segment's final text arrives; incoming audio keeps queuing
                     // meanwhile.
